@@ -404,7 +404,7 @@ namespace EvreRio {
                     mdebug("query  parse2 i=" + i);
                     if (wword.EndsWith("**")) wword = "FORMSOF(INFLECTIONAL,\"" + wword.TrimEnd('*') + "\")";
                     else wword = "\"" + wword + "\"";
-                    retstr += prevop + wword;
+                    if (i - j > 0) retstr += prevop + wword;
                     j = i + 1;
                     prevop = " AND ";
                     mdebug("query  parse3 i=" + i);

@@ -1,0 +1,1 @@
+<%@ WebService Language="c#" Codebehind="RegistrationFS.asmx.cs" Class="EvreRio.RaldeTecRegistration" %>
