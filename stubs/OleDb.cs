@@ -40,6 +40,8 @@ namespace System.Data.OleDb {
             if (!query.Success) throw new InvalidOperationException("Syntax error in the query: " + sql);
             string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, query.Groups["catalog"].Value.Trim());
             MatchCollection terms = Term.Matches(query.Groups["contains"].Value.Replace("''", "'"));
+            List<List<string>> phrases = new List<List<string>>();
+            foreach (Match term in terms) phrases.Add(Words(term.Groups["words"].Value));
             List<Regex> names = new List<Regex>();
             foreach (Match like in Like.Matches(query.Groups["where"].Value))
                 names.Add(new Regex("^" + Regex.Escape(like.Groups["pattern"].Value).Replace("%", ".*") + "$", RegexOptions.IgnoreCase));
@@ -59,13 +61,13 @@ namespace System.Data.OleDb {
                 if (names.Count > 0 && !names.Exists(n => n.IsMatch(name))) continue;
                 string content = File.ReadAllText(file);
                 string text = WebUtility.HtmlDecode(Regex.Replace(content, "<[^>]*>", " "));
-                List<string> words = new List<string>();
-                foreach (Match w in Word.Matches(text.ToLowerInvariant())) words.Add(w.Value);
+                List<string> words = Words(text);
 
                 bool found = false;
                 int rank = 0;
-                foreach (Match term in terms) {
-                    int hits = Hits(words, term);
+                for (int t = 0; t < terms.Count; t++) {
+                    Match term = terms[t];
+                    int hits = Hits(words, term, phrases[t]);
                     rank += hits;
                     string op = term.Groups["op"].Value.ToUpperInvariant();
                     if (op == "OR") found = found || hits > 0;
@@ -92,13 +94,11 @@ namespace System.Data.OleDb {
         }
 
         // How often the term stands in the words: a phrase as its words in a row, a stem as the start of a word.
-        private static int Hits(List<string> words, Match term) {
+        private static int Hits(List<string> words, Match term, List<string> phrase) {
             if (term.Groups["stem"].Success) {
                 string stem = term.Groups["stem"].Value.ToLowerInvariant();
                 return words.FindAll(w => w.StartsWith(stem, StringComparison.Ordinal)).Count;
             }
-            List<string> phrase = new List<string>();
-            foreach (Match w in Word.Matches(term.Groups["words"].Value.ToLowerInvariant())) phrase.Add(w.Value);
             if (phrase.Count == 0) return 0;
             int hits = 0;
             for (int i = 0; i + phrase.Count <= words.Count; i++) {
@@ -107,6 +107,13 @@ namespace System.Data.OleDb {
                 if (k == phrase.Count) hits++;
             }
             return hits;
+        }
+
+        // The words of a text, in lower case.
+        private static List<string> Words(string text) {
+            List<string> words = new List<string>();
+            foreach (Match w in Word.Matches(text.ToLowerInvariant())) words.Add(w.Value);
+            return words;
         }
 
         // The first group of the pattern in an HTML document, decoded; else null.
