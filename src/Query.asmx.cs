@@ -79,14 +79,14 @@ namespace EvreRio {
                     XmlNamespaceManager ns = new  XmlNamespaceManager(  queryDom.NameTable );
                     ns.AddNamespace("ns","urn:Microsoft.Search.Query");
                     ns.AddNamespace("oc","urn:Microsoft.Search.Query.Office.Context");
-                string domain =queryDom.SelectSingleNode("//ns:Query/@domain",ns).InnerText;
+                string domain =queryDom.SelectSingleNode("//ns:Query/@domain",ns)?.InnerText ?? "";
 			    if(domain.ToLower() == "{0E17136E-8694-41b0-9259-4EE6D90CE359}".ToLower())
 							lang=17;	
                 
                 
                 //Retrieve the query text from the passed in request xml
                 queryString = queryDom.SelectSingleNode("//ns:QueryText",ns).InnerText;
-                string documenttype = queryDom.SelectSingleNode("//oc:Name",ns).InnerText;
+                string documenttype = queryDom.SelectSingleNode("//oc:Name",ns)?.InnerText;
                 try
                 {
                   startAt = Convert.ToInt32(queryDom.SelectSingleNode("//ns:StartAt",ns).InnerText.ToString());
@@ -208,13 +208,14 @@ namespace EvreRio {
 			mdebug("query  ups1");
 			string catalog = System.Configuration.ConfigurationSettings.AppSettings["Catalog"];
 
+            System.Data.OleDb.OleDbConnection sqlConnection = null;
             try
             {
 
 			string connstr = "Provider=MSIDXS; Locale Identifier=1049;";
 			if (this.lang==16) 
 					connstr = "Provider=MSIDXS; Locale Identifier=1058;";
-			System.Data.OleDb.OleDbConnection sqlConnection = new System.Data.OleDb.OleDbConnection(connstr) ;
+			sqlConnection = new System.Data.OleDb.OleDbConnection(connstr) ;
             sqlConnection.Open()  ;
 
 			mdebug("query  ups2");
@@ -359,6 +360,10 @@ namespace EvreRio {
                 
                 return "";
             }
+            finally
+            {
+                if (sqlConnection != null) sqlConnection.Close();
+            }
 
 
         }
@@ -393,7 +398,8 @@ namespace EvreRio {
                 mdebug("query  parse i=" + i + " retstr=" + retstr);
                 if (quu[i] == '\"')
                 {
-                    j = i;++i; while (quu[i] != '\"' && i < iquu) i++;
+                    j = i;++i; while (i < iquu && quu[i] != '\"') i++;
+                    if (i == iquu) quu += "\"";
                     retstr += prevop + quu.Substring(j, i - j + 1);
                     j = i+1;
                 }

@@ -38,9 +38,9 @@ namespace EvreRio
 			XmlNamespaceManager nsResponse = new  XmlNamespaceManager(  registrationResponse.NameTable );
 			nsResponse.AddNamespace("ns","urn:Microsoft.Search.Registration.Response");
       
-			registrationResponse.SelectSingleNode("//ns:QueryPath",nsResponse).InnerText = "http://localhost/evrerio/Query.asmx";
-			registrationResponse.SelectSingleNode("//ns:RegistrationPath",nsResponse).InnerText = "http://localhost/evrerio/Registration.asmx";
-			registrationResponse.SelectSingleNode("//ns:AboutPath",nsResponse).InnerText = "http://localhost/evrerio/about.asmx"; 
+			registrationResponse.SelectSingleNode("//ns:QueryPath",nsResponse).InnerText = httpPath + "Query.asmx";
+			registrationResponse.SelectSingleNode("//ns:RegistrationPath",nsResponse).InnerText = httpPath + "Registration.asmx";
+			registrationResponse.SelectSingleNode("//ns:AboutPath",nsResponse).InnerText = httpPath + "about.asmx"; 
             
             
 			return registrationResponse.InnerXml.ToString();
