@@ -1,1 +1,1 @@
-<%@ WebService Language="c#" Codebehind="Query.asmx.cs" Class="EvreRio.QualeZa" %>
+<%@ WebService Language="c#" Codebehind="Query.asmx.cs" Class="EvreRio.QueryService" %>

@@ -15,12 +15,12 @@ namespace EvreRio {
     
 
     [WebService(Namespace="urn:Microsoft.Search")]
-	public class QualeZa : System.Web.Services.WebService {
+	public class QueryService : System.Web.Services.WebService {
         private string[] myinis;
         private int inisnum;
         private void mdebug(string mess) {
         }
-		private int PageCount = Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["ResultsPerPage"].ToString());
+		private int ResultsPerPage = Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["ResultsPerPage"].ToString());
 		private string physicalPath = System.Web.HttpContext.Current.Server.MapPath(".").ToString();
 		private string httpPath = System.Configuration.ConfigurationSettings.AppSettings["ServerPath"]+System.Web.HttpContext.Current.Request.ApplicationPath+ "/";
 		private int lang=16;
@@ -29,7 +29,7 @@ namespace EvreRio {
         private string mwer = "";
         private System.ComponentModel.IContainer components = null;
 		
-		public QualeZa() {
+		public QueryService() {
 			//CODEGEN: This call is required by the ASP+ Designer.
 			InitializeComponent();
 		}
@@ -123,7 +123,7 @@ namespace EvreRio {
             nsResponse.AddNamespace("ns","urn:Microsoft.Search.Response");
             
 			mdebug("Wquery  ups6");
-            queryResponse.SelectSingleNode("//ns:Range",nsResponse).InnerXml =QueryLannoMex(queryString, startAt);
+            queryResponse.SelectSingleNode("//ns:Range",nsResponse).InnerXml =QueryCatalog(queryString, startAt);
             
             return queryResponse.InnerXml.ToString();
         }
@@ -201,7 +201,7 @@ namespace EvreRio {
 			
 		}
 /////////////////////////////////////////////
-        private string QueryLannoMex(string queryString, int startAt) 
+        private string QueryCatalog(string queryString, int startAt) 
         {
             StringWriter stringWriter  = new StringWriter() ;
             XmlTextWriter myWriter = new XmlTextWriter( stringWriter );
@@ -245,7 +245,7 @@ namespace EvreRio {
             //Start the xml elements needed for the response
 
             myWriter.WriteElementString("StartAt", startAt.ToString());
-            myWriter.WriteElementString("Count", PageCount.ToString());
+            myWriter.WriteElementString("Count", ResultsPerPage.ToString());
             myWriter.WriteElementString("TotalAvailable", count.ToString());
 
             myWriter.WriteStartElement("Results");
@@ -257,7 +257,7 @@ namespace EvreRio {
 
 
             //Add the xml containing the results to the response
-            for(int i = startAt-1;((i<count)&&i<(startAt-1+ PageCount)); i++)
+            for(int i = startAt-1;((i<count)&&i<(startAt-1+ ResultsPerPage)); i++)
             {
 
             myWriter.WriteStartElement("Heading");
