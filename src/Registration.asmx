@@ -1,1 +1,1 @@
-<%@ WebService Language="c#" Codebehind="RegistrationFS.asmx.cs" Class="EvreRio.RaldeTecRegistration" %>
+<%@ WebService Language="c#" Codebehind="Registration.asmx.cs" Class="EvreRio.RaldeTecRegistration" %>
