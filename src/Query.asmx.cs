@@ -21,7 +21,7 @@ namespace EvreRio {
         private void mdebug(string mess) {
         }
 		private int ResultsPerPage = Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["ResultsPerPage"].ToString());
-		private string physicalPath = System.Web.HttpContext.Current.Server.MapPath(".").ToString();
+		private string physicalPath = System.Web.HttpContext.Current.Server.MapPath(".");
 		private string httpPath = System.Configuration.ConfigurationSettings.AppSettings["ServerPath"]+System.Web.HttpContext.Current.Request.ApplicationPath+ "/";
 		private int lang=16;
         private string[] sorts = new string[]  {"rank Desc", "filename", "size asc", "size desc", "write asc" , "write desc", "DocAuthor" };
@@ -73,7 +73,7 @@ namespace EvreRio {
 
             try
             {
-                queryDom.LoadXml(queryXml.ToString());
+                queryDom.LoadXml(queryXml);
             
                 //instantiate a namespace manager
                     XmlNamespaceManager ns = new  XmlNamespaceManager(  queryDom.NameTable );
@@ -89,7 +89,7 @@ namespace EvreRio {
                 string documenttype = queryDom.SelectSingleNode("//oc:Name",ns)?.InnerText;
                 try
                 {
-                  startAt = Convert.ToInt32(queryDom.SelectSingleNode("//ns:StartAt",ns).InnerText.ToString());
+                  startAt = Convert.ToInt32(queryDom.SelectSingleNode("//ns:StartAt",ns).InnerText);
                 }
                 catch
                 {
@@ -125,7 +125,7 @@ namespace EvreRio {
 			mdebug("Wquery  ups6");
             queryResponse.SelectSingleNode("//ns:Range",nsResponse).InnerXml =QueryCatalog(queryString, startAt);
             
-            return queryResponse.InnerXml.ToString();
+            return queryResponse.InnerXml;
         }
 ////////////////////////////////////////////////////////////////////
 		string mygetinival(string vname)
@@ -141,7 +141,7 @@ namespace EvreRio {
 		}
         void readini()
 		{
-		string filename = System.Web.HttpContext.Current.Server.MapPath(".").ToString() + "\\myini.txt";
+		string filename = System.Web.HttpContext.Current.Server.MapPath(".") + "\\myini.txt";
         myinis = new string[100];
         inisnum = 0;
         StreamReader objStreamReader = new StreamReader(filename);

@@ -43,7 +43,7 @@ namespace EvreRio
 			registrationResponse.SelectSingleNode("//ns:AboutPath",nsResponse).InnerText = httpPath + "about.asmx"; 
             
             
-			return registrationResponse.InnerXml.ToString();
+			return registrationResponse.InnerXml;
 		}
 
 		#region Web Services Designer generated code
